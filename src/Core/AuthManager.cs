@@ -7,13 +7,6 @@ using DorteRa.Revit.Http;
 
 namespace DorteRa.Revit.Core
 {
-    public enum AuthState
-    {
-        SignedOut,
-        Polling,
-        SignedIn
-    }
-
     /// <summary>
     /// Tracks sign-in through a browser session polled from the server and persists the resulting
     /// token in LocalStorage.
@@ -134,7 +127,11 @@ namespace DorteRa.Revit.Core
                     }
 
                     // 2. Open browser
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(authUrl) { UseShellExecute = true });
+                    // Mono cannot shell-open a URL on Linux, so there xdg-open is started directly.
+                    if (Type.GetType("Mono.Runtime") != null)
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + authUrl + "\"") { UseShellExecute = false });
+                    else
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(authUrl) { UseShellExecute = true });
 
                     // 3. Poll for completion
                     _pollCts = new CancellationTokenSource();
