@@ -120,6 +120,9 @@ namespace DorteRa.Revit.Core
             // Captured on the constructing thread; if there is none, callbacks run on the worker
             // thread.
             _syncContext = System.Threading.SynchronizationContext.Current;
+            // A finished render reaches the user through OnRenderPreview on the UI context.
+            DorteRa.Revit.Tools.RenderTools.OnRenderComplete = (jobId, imageUrl) =>
+                DispatchToUI(() => OnRenderPreview?.Invoke(jobId, imageUrl));
             _worker = new Thread(WorkerLoop) { IsBackground = true, Name = "DorteRa.ModelBridge" };
             _worker.Start();
         }
@@ -210,13 +213,13 @@ namespace DorteRa.Revit.Core
         }
 
         /// <summary>
-        /// Escalates on the second consecutive failure, e.g. first error returns false, second
-        /// moves gpt-5-mini to claude-sonnet-4-6. Callers must hold _lock.
+        /// The first failure retries the same model; the second escalates, e.g. gpt-5-mini moves
+        /// to claude-sonnet-4-6. Callers must hold _lock.
         /// </summary>
         private bool TryEscalate(string reason)
         {
             _consecutiveFailures++;
-            if (_consecutiveFailures < 2) return false;
+            if (_consecutiveFailures < 2) return true;
             if (!EscalationChain.TryGetValue(_currentModel, out var nextModel)) return false;
 
             var nextProvider = ResolveProvider(nextModel);
@@ -388,10 +391,9 @@ namespace DorteRa.Revit.Core
 
                 try
                 {
-                    // Tool execution must happen on the Revit API thread; this call blocks the
-                    // worker until it returns.
-                    var result = RevitDispatcher.RunOnRevitThread<ToolResult>((UIApplication uiApp) =>
-                        _registry.ExecuteTool(toolName, input));
+                    // Each handler moves its own Revit API work onto the Revit thread, and the
+                    // download tools must run off it, so the tool is called from this worker.
+                    var result = _registry.ExecuteTool(toolName, input);
                     success = result.Success;
                     resultJson = result.ToJson();
                 }
