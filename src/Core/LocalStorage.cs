@@ -13,6 +13,8 @@ namespace DorteRa.Revit.Core
         public string OpenaiApiKey { get; set; } = "";
         public string DevApiKey { get; set; } = "";
         public string ProxyUrl { get; set; } = "https://service.example/v1/chat";
+        public string RenderUrl { get; set; } = "https://render.example";
+        public string StorageUrl { get; set; } = "https://your-project.supabase.co/storage/v1/object/public";
         public string AccessToken { get; set; } = "";
         public string UserEmail { get; set; } = "";
         public bool DarkMode { get; set; } = false;
@@ -54,6 +56,8 @@ namespace DorteRa.Revit.Core
                     OpenaiApiKey = json["openaiApiKey"]?.Value<string>() ?? "",
                     DevApiKey = json["devApiKey"]?.Value<string>() ?? "",
                     ProxyUrl = json["proxyUrl"]?.Value<string>() ?? "https://service.example/v1/chat",
+                    RenderUrl = json["renderUrl"]?.Value<string>() ?? "https://render.example",
+                    StorageUrl = json["storageUrl"]?.Value<string>() ?? "https://your-project.supabase.co/storage/v1/object/public",
                     AccessToken = json["access_token"]?.Value<string>() ?? "",
                     UserEmail = json["user_email"]?.Value<string>() ?? "",
                     DarkMode = json["darkMode"]?.Value<bool?>() ?? false,
@@ -80,6 +84,8 @@ namespace DorteRa.Revit.Core
                     ["openaiApiKey"] = s.OpenaiApiKey,
                     ["devApiKey"] = s.DevApiKey,
                     ["proxyUrl"] = s.ProxyUrl,
+                    ["renderUrl"] = s.RenderUrl,
+                    ["storageUrl"] = s.StorageUrl,
                     ["access_token"] = s.AccessToken,
                     ["user_email"] = s.UserEmail,
                     ["darkMode"] = s.DarkMode,
@@ -103,6 +109,8 @@ namespace DorteRa.Revit.Core
                 ["openaiApiKey"] = s.OpenaiApiKey,
                 ["devApiKey"] = s.DevApiKey,
                 ["proxyUrl"] = s.ProxyUrl,
+                ["renderUrl"] = s.RenderUrl,
+                ["storageUrl"] = s.StorageUrl,
                 ["darkMode"] = s.DarkMode,
             }.ToString(Formatting.None);
         }
@@ -121,6 +129,8 @@ namespace DorteRa.Revit.Core
                 s.AnthropicApiKey = obj["anthropicApiKey"]?.Value<string>() ?? s.AnthropicApiKey;
                 s.OpenaiApiKey = obj["openaiApiKey"]?.Value<string>() ?? s.OpenaiApiKey;
                 s.ProxyUrl = obj["proxyUrl"]?.Value<string>() ?? s.ProxyUrl;
+                s.RenderUrl = obj["renderUrl"]?.Value<string>() ?? s.RenderUrl;
+                s.StorageUrl = obj["storageUrl"]?.Value<string>() ?? s.StorageUrl;
                 s.DarkMode = obj["darkMode"]?.Value<bool?>() ?? s.DarkMode;
                 SaveSettings(s);
             }

@@ -12,6 +12,9 @@ namespace DorteRa.Revit.Tools
 {
     public static class RenderTools
     {
+        /// <summary>Receives the job id and image URL of each finished render.</summary>
+        public static Action<string, string> OnRenderComplete;
+
         /// <summary>
         /// Registers render_current_view. The view capture runs synchronously on the Revit thread.
         /// The upload and polling run in the background after the tool has already returned.
@@ -98,7 +101,7 @@ namespace DorteRa.Revit.Tools
                             // The bearer header is added only when a token is saved. Without one
                             // the request goes out unauthenticated.
                             var res = await DorteRaHttp.PostMultipartAsync(
-                                "https://render.example/render/start",
+                                settings.RenderUrl + "/render/start",
                                 imagePath, "image",
                                 headers);
 
@@ -109,20 +112,23 @@ namespace DorteRa.Revit.Tools
                             // Poll for up to 45 seconds
                             var deadline = DateTime.UtcNow.AddSeconds(45);
                             // Polls about once a second for at most 45 seconds. A "complete" or
-                            // "error" status ends the loop early. The loop just stops; nothing is
-                            // returned.
+                            // "error" status ends the loop early; "complete" hands the image URL
+                            // on to OnRenderComplete.
                             while (DateTime.UtcNow < deadline)
                             {
                                 await Task.Delay(1000);
                                 var statusRes = await DorteRaHttp.GetAsync(
-                                    "https://render.example/render/status?job=" + jobId, headers);
+                                    settings.RenderUrl + "/render/status?job=" + jobId, headers);
 
                                 if (statusRes.Ok)
                                 {
                                     var sd = JObject.Parse(statusRes.Body);
                                     var st = sd.Value<string>("status") ?? "";
                                     if (st == "complete")
+                                    {
+                                        OnRenderComplete?.Invoke(jobId, sd.Value<string>("image_url") ?? "");
                                         break;
+                                    }
                                     if (st == "error") break;
                                 }
                             }

@@ -13,8 +13,8 @@ namespace DorteRa.Revit.Tools
 {
     public static class TemplateTools
     {
-        // Supabase storage base URL
-        private const string SupabaseStorageUrl = "https://your-project.supabase.co/storage/v1/object/public/templates/";
+        // Template storage base URL, from Settings.StorageUrl
+        private static string SupabaseStorageUrl => LocalStorage.LoadSettings().StorageUrl + "/templates/";
 
         /// <summary>
         /// Registers the template tools. Capture reads the open document. Apply and layout fetch

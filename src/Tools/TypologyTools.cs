@@ -18,7 +18,7 @@ namespace DorteRa.Revit.Tools
     public static class TypologyTools
     {
         // ── Supabase endpoint ────────────────────────────────────
-        private const string SupabaseUrl = "https://your-project.supabase.co/storage/v1/object/public/typologies/";
+        private static string SupabaseUrl => LocalStorage.LoadSettings().StorageUrl + "/typologies/";
         private const double MetresToFeet = 3.28084;
 
         public static void Register(ToolRegistry reg)
