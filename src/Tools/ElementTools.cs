@@ -249,7 +249,8 @@ namespace DorteRa.Revit.Tools
                     foreach (ModelCurve mc in curves)
                     {
                         roof.set_DefinesSlope(mc, true);
-                        roof.set_SlopeAngle(mc, slopeDeg * Math.PI / 180.0);
+                        // Revit takes the slope as rise over run, so degrees go in as a tangent.
+                        roof.set_SlopeAngle(mc, Math.Tan(slopeDeg * Math.PI / 180.0));
                     }
                     tx.Commit();
                     return ToolResult.Ok($"{roof.Id}", "Roof created");

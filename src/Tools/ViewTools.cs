@@ -33,7 +33,8 @@ namespace DorteRa.Revit.Tools
                     var doc = uiApp.ActiveUIDocument.Document;
                     // A missing filter becomes an empty string, which the check further down
                     // treats as no filter at all.
-                    string typeFilter = (input.Value<string>("type_filter") ?? "").ToLower();
+                    // ViewType.ThreeD's name reads "threed", so the schema's "3d" is spelled that way.
+                    string typeFilter = (input.Value<string>("type_filter") ?? "").ToLower().Replace("3d", "threed");
 
                     // Templates are skipped because they are never shown as a view and cannot be
                     // made active.
