@@ -100,7 +100,9 @@ namespace DorteRa.Tests
             Start();
             Send("gpt-5-mini", "hello", signedIn: false);
             Assert.Equal(2, _svc.ChatRequests);
-            Assert.Equal("text:⚠ Network error: HTTP 401", _log.Last().Substring(0, 30));
+            // The error text follows "thinking off" in the same callback batch.
+            SpinWait.SpinUntil(() => { lock (_log) return _log.Last().StartsWith("text:"); }, 5000);
+            Assert.StartsWith("text:⚠ Network error: HTTP 401", _log.Last());
         }
 
         [Fact]

@@ -15,7 +15,9 @@ namespace DorteRa.Tests
     public class RevitSession
     {
         private static readonly AutoResetEvent Signal = new AutoResetEvent(false);
-        private static volatile UIApplication _current;
+        // One application whose active document each session replaces, so an event is always run
+        // on the document of the session that raised it.
+        private static readonly UIApplication Current = new UIApplication(SampleProject.Create());
         private static Thread _mainThread;
 
         /// <summary>Off while a test runs external events on its own UI thread instead.</summary>
@@ -28,8 +30,8 @@ namespace DorteRa.Tests
         public RevitSession()
         {
             ResetHome();
-            App = new UIApplication(SampleProject.Create());
-            _current = App;
+            App = Current;
+            App.ActiveUIDocument = new UIDocument(SampleProject.Create());
             lock (Signal)
             {
                 if (_mainThread != null) return;
@@ -37,7 +39,7 @@ namespace DorteRa.Tests
                 RevitDispatcher.Initialize(new UIControlledApplication());
                 _mainThread = new Thread(() =>
                 {
-                    while (true) { Signal.WaitOne(50); if (Pump) ExternalEvent.RunPending(_current); }
+                    while (true) { Signal.WaitOne(50); if (Pump) ExternalEvent.RunPending(Current); }
                 }) { IsBackground = true, Name = "Revit main thread" };
                 _mainThread.Start();
             }
