@@ -1,7 +1,6 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB export): not Autodesk's code. PDF, IFC and DWG exports write a
 // plain-text listing of what was exported (views, element ids, categories, names) at folder/name plus the
 // format's extension (not doubled); ExportImage writes a small real PNG of the view's plan lines at FilePath.
-using System.IO.Compression;
 using System.Text;
 using RX = Autodesk.Revit.Exceptions;
 
@@ -73,13 +72,17 @@ public partial class Document
         ExportViews(null, Path.GetDirectoryName(Path.GetFullPath(path)), options);
         var view = options.GetViewsAndSheets().Select(GetElement).OfType<View>().FirstOrDefault() ?? ActiveView;
         int w = Math.Max(16, Math.Min(options.PixelSize, 640)), h = w * 3 / 4;
-        var rgb = Enumerable.Repeat((byte)255, w * h * 3).ToArray();
         var lines = view == null || view.IsTemplate ? new List<IList<XYZ>>() : new FilteredElementCollector(this, view.Id).SelectMany(e => e.Polylines()).ToList();
         var pts = lines.SelectMany(p => p).DefaultIfEmpty(XYZ.Zero).ToList();
         double x0 = pts.Min(p => p.X), y0 = pts.Min(p => p.Y), s = Math.Min((w - 16) / Math.Max(1e-6, pts.Max(p => p.X) - x0), (h - 16) / Math.Max(1e-6, pts.Max(p => p.Y) - y0));
-        (int, int) Px(XYZ p) => ((int)(8 + (p.X - x0) * s), (int)(h - 8 - (p.Y - y0) * s));
-        foreach (var poly in lines) for (int i = 1; i < poly.Count; i++) DrawLine(rgb, w, h, Px(poly[i - 1]), Px(poly[i]));
-        File.WriteAllBytes(path, EncodePng(w, h, rgb));
+        System.Drawing.PointF Px(XYZ p) => new System.Drawing.PointF((float)(8 + (p.X - x0) * s), (float)(h - 8 - (p.Y - y0) * s));
+        using var image = new System.Drawing.Bitmap(w, h);
+        using (var g = System.Drawing.Graphics.FromImage(image))
+        {
+            g.Clear(System.Drawing.Color.White);
+            foreach (var poly in lines.Where(p => p.Count > 1)) g.DrawLines(System.Drawing.Pens.Black, poly.Select(Px).ToArray());
+        }
+        image.Save(path, System.Drawing.Imaging.ImageFormat.Png);
     }
 
     // Checks the options, the folder (must exist) and, unless ids is null, the views (non-template views).
@@ -107,54 +110,5 @@ public partial class Document
             foreach (var e in new FilteredElementCollector(this, v.Id)) ListLine(sb, e);
         }
         File.WriteAllText(path, sb.ToString());
-    }
-
-    private static void DrawLine(byte[] rgb, int w, int h, (int x, int y) a, (int x, int y) b)
-    {
-        var (x0, y0, x1, y1) = (a.x, a.y, b.x, b.y);
-        int dx = Math.Abs(x1 - x0), dy = -Math.Abs(y1 - y0), sx = x0 < x1 ? 1 : -1, sy = y0 < y1 ? 1 : -1, err = dx + dy;
-        while (true)
-        {
-            if (x0 >= 0 && x0 < w && y0 >= 0 && y0 < h) Array.Clear(rgb, (y0 * w + x0) * 3, 3); // black
-            if (x0 == x1 && y0 == y1) return;
-            int e2 = 2 * err;
-            if (e2 >= dy) { err += dy; x0 += sx; }
-            if (e2 <= dx) { err += dx; y0 += sy; }
-        }
-    }
-
-    // 8-bit RGB PNG: signature, IHDR, one zlib IDAT, IEND.
-    private static byte[] EncodePng(int w, int h, byte[] rgb)
-    {
-        var raw = new byte[(w * 3 + 1) * h];
-        for (int y = 0; y < h; y++) Array.Copy(rgb, y * w * 3, raw, y * (w * 3 + 1) + 1, w * 3);
-        var z = new MemoryStream();
-        z.WriteByte(0x78); z.WriteByte(0x01);
-        using (var d = new DeflateStream(z, CompressionMode.Compress, true)) d.Write(raw, 0, raw.Length);
-        uint a = 1, b = 0;
-        foreach (var x in raw) { a = (a + x) % 65521; b = (b + a) % 65521; }
-        z.Write(BigEndian((b << 16) | a), 0, 4);
-        var png = new MemoryStream();
-        png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
-        Chunk(png, "IHDR", BigEndian((uint)w).Concat(BigEndian((uint)h)).Concat(new byte[] { 8, 2, 0, 0, 0 }).ToArray());
-        Chunk(png, "IDAT", z.ToArray());
-        Chunk(png, "IEND", new byte[0]);
-        return png.ToArray();
-    }
-
-    private static byte[] BigEndian(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
-
-    private static void Chunk(Stream s, string type, byte[] data)
-    {
-        var body = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-        uint crc = 0xFFFFFFFF;
-        foreach (var x in body)
-        {
-            crc ^= x;
-            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-        }
-        s.Write(BigEndian((uint)data.Length), 0, 4);
-        s.Write(body, 0, body.Length);
-        s.Write(BigEndian(~crc), 0, 4);
     }
 }
