@@ -2,6 +2,7 @@
 # Local start: builds the add-in and the stand-ins, starts the services stand-in on port 8787
 # (PORT to change), points ~/.dortera/settings.json at it (other settings are kept), then runs the
 # Revit stand-in with the DorteRa add-in under mono. The services stop when Revit's window closes.
+# DEV_KEY, when set, is passed on as --dev-key, for the add-in's devApiKey mode.
 #   stubs/Revit/start.sh
 set -euo pipefail
 cd "$(dirname "$0")/../.."
@@ -12,7 +13,9 @@ for p in src/DorteRa.Revit.csproj stubs/Services/Services.csproj stubs/Revit/Rev
   dotnet build "$p" -nologo -v quiet -clp:NoSummary
 done
 
-mono stubs/Services/bin/Debug/net48/DorteRa.Services.exe --port "$PORT" &
+DEV_ARGS=()
+[ -n "${DEV_KEY:-}" ] && DEV_ARGS=(--dev-key "$DEV_KEY")
+mono stubs/Services/bin/Debug/net48/DorteRa.Services.exe --port "$PORT" "${DEV_ARGS[@]}" &
 SERVICES=$!
 trap 'kill "$SERVICES" 2>/dev/null || true' EXIT
 for _ in $(seq 50); do

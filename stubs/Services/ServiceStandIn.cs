@@ -11,6 +11,7 @@
 //                                       "renderer" that hands back the uploaded image unchanged
 //   GET /storage/v1/object/public/<bucket>/<path>
 //                                       files from the storage folder (sample data in storage/)
+// With a dev key (--dev-key), that key is accepted as a signed-in token for dev@local.
 // Nothing here is the real service; all state is in memory and lost when the process ends.
 using System.Collections.Concurrent;
 using System.Net;
@@ -39,9 +40,10 @@ namespace DorteRa.Stubs.Services
         private int _chatRequests;
         private volatile JObject _lastChat;
 
-        public ServiceStandIn(int port, string failModel = null, string storageDir = null)
+        public ServiceStandIn(int port, string failModel = null, string storageDir = null, string devKey = null)
         {
             _port = port;
+            if (!string.IsNullOrEmpty(devKey)) _tokens[devKey] = "dev@local";
             _failModel = failModel;
             _storageDir = Path.GetFullPath(storageDir ?? Path.Combine(
                 AppDomain.CurrentDomain.BaseDirectory, "storage"));
@@ -521,14 +523,15 @@ namespace DorteRa.Stubs.Services
         public static void Main(string[] args)
         {
             int port = 8787;
-            string failModel = null, storage = null;
+            string failModel = null, storage = null, devKey = null;
             for (int i = 0; i + 1 < args.Length; i++)
             {
                 if (args[i] == "--port") port = int.Parse(args[++i]);
                 else if (args[i] == "--fail-model") failModel = args[++i];
                 else if (args[i] == "--storage") storage = args[++i];
+                else if (args[i] == "--dev-key") devKey = args[++i];
             }
-            var server = new ServiceStandIn(port, failModel, storage);
+            var server = new ServiceStandIn(port, failModel, storage, devKey);
             server.Start();
             Console.WriteLine(server.BaseUrl);
             Thread.Sleep(Timeout.Infinite);
