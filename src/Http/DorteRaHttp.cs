@@ -8,13 +8,15 @@ using System.Threading.Tasks;
 namespace DorteRa.Revit.Http
 {
     /// <summary>
-    /// Outcome of one request: Ok for a 2xx status, and the body as text whatever the status.
+    /// Outcome of one request: Ok for a 2xx status, and the body as text and as bytes whatever the
+    /// status.
     /// </summary>
     public class HttpResult
     {
         public bool Ok { get; set; }
         public int StatusCode { get; set; }
         public string Body { get; set; } = "";
+        public byte[] Bytes { get; set; } = new byte[0];
     }
 
     /// <summary>
@@ -68,6 +70,7 @@ namespace DorteRa.Revit.Http
                         Ok = resp.IsSuccessStatusCode,
                         StatusCode = (int)resp.StatusCode,
                         Body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false),
+                        Bytes = await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false),
                     };
                 }
             }

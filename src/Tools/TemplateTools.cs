@@ -137,7 +137,7 @@ namespace DorteRa.Revit.Tools
                             return ToolResult.Fail("Template not found: " + templateName);
 
                         // An existing file with the same name is overwritten.
-                        File.WriteAllText(tempPath, downloadResult.Body);
+                        File.WriteAllBytes(tempPath, downloadResult.Bytes);
                     }
                     catch (Exception ex)
                     {

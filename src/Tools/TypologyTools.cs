@@ -167,7 +167,7 @@ namespace DorteRa.Revit.Tools
                         var resp = DorteRaHttp.GetAsync(rfaUrl).Result;
                         if (!resp.Ok)
                             return ToolResult.Fail("Typology skeleton not found: " + name);
-                        File.WriteAllBytes(tempPath, System.Text.Encoding.UTF8.GetBytes(resp.Body));
+                        File.WriteAllBytes(tempPath, resp.Bytes);
                     }
                     catch (Exception ex)
                     {

@@ -58,12 +58,14 @@ public partial class Document
     }
 
     // Loads a family named after the file (no extension) with one inactive type of that name, category
-    // Generic Models. False with family null when the file is missing or the family is already loaded.
+    // Generic Models. False with family null when the file is missing, is not a compound file (as a
+    // family file is) or the family is already loaded.
     public bool LoadFamily(string filename, out Family family)
     {
         family = null;
         var name = Path.GetFileNameWithoutExtension(filename);
-        if (!File.Exists(filename) || _elements.Values.OfType<Family>().Any(f => f.Name == name)) return false;
+        if (!File.Exists(filename) || !File.ReadAllBytes(filename).Take(8).SequenceEqual(new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 })
+            || _elements.Values.OfType<Family>().Any(f => f.Name == name)) return false;
         family = AddFamily(name, OST_GenericModel);
         AddSymbol(family, name, 1, 1, false);
         return true;
