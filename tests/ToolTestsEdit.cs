@@ -182,7 +182,7 @@ namespace DorteRa.Tests
             var wall = _r.Wall(0, 0, 4, 0);
             foreach (var (name, value) in new (string, object)[] { ("Comments", "north"), ("Unconnected Height", 9.0), ("Fire Rating", "60 min"), ("Room Bounding", 0) })
                 Assert.True(_r.Run("set_element_property", new { element_id = wall.Sid(), parameter_name = name, value }).Success, name);
-            Assert.Equal(("north", 9.0, "60 min", 0), (wall.LookupParameter("Comments").AsString(), wall.get_Parameter(WALL_USER_HEIGHT_PARAM).AsDouble(),
+            Assert.Equal(("north", 9 * Model.Ft, "60 min", 0), (wall.LookupParameter("Comments").AsString(), wall.get_Parameter(WALL_USER_HEIGHT_PARAM).AsDouble(),
                 wall.LookupParameter("Fire Rating").AsString(), wall.get_Parameter(WALL_ATTR_ROOM_BOUNDING).AsInteger()));
         }
 
@@ -229,7 +229,7 @@ namespace DorteRa.Tests
             var wall = _r.Wall(0, 0, 4, 0);
             Assert.True(_r.Run("modify_element", new { element_id = wall.Sid(), parameter_name = "Comments", value = "east" }).Success);
             Assert.True(_r.Run("modify_element", new { element_id = wall.Sid(), parameter_name = "Unconnected Height", value = 10 }).Success);
-            Assert.Equal(("east", 10.0), (wall.LookupParameter("Comments").AsString(), wall.get_Parameter(WALL_USER_HEIGHT_PARAM).AsDouble()));
+            Assert.Equal(("east", 10 * Model.Ft), (wall.LookupParameter("Comments").AsString(), wall.get_Parameter(WALL_USER_HEIGHT_PARAM).AsDouble()));
         }
 
         [Fact]

@@ -50,9 +50,9 @@ namespace DorteRa.Revit.Tools
                     switch (param.StorageType)
                     {
                         case StorageType.Double:
-                            // Double values go in as raw internal units with no metre conversion,
-                            // so a length of 3 here means 3 feet, not 3 metres.
-                            param.Set(val.Value<double>());
+                            // Lengths are given in metres and go in as feet; other double values go
+                            // in as raw internal units.
+                            param.Set(val.Value<double>() * (param.Definition.GetDataType() == SpecTypeId.Length ? MetresToFeet : 1));
                             break;
                         // Yes/no parameters are stored as integers, so a boolean input lands here.
                         // Whether it converts is left to Json.NET.

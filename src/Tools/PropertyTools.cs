@@ -95,14 +95,14 @@ public static class PropertyTools
                 using var tx = new Transaction(doc, "DorteRa: Set Property");
                 tx.Start();
 
-                // The value token is converted to match the parameter's storage type; a double is
-                // written as given, in internal units, with no metre conversion.
+                // The value token is converted to match the parameter's storage type; a length is
+                // given in metres and written in feet, any other double as given, in internal units.
                 var valToken = input["value"];
                 switch (param.StorageType)
                 {
                     case StorageType.String:  param.Set(valToken.Value<string>() ?? ""); break;
                     case StorageType.Integer: param.Set(valToken.Value<int>()); break;
-                    case StorageType.Double:  param.Set(valToken.Value<double>()); break;
+                    case StorageType.Double:  param.Set(valToken.Value<double>() * (param.Definition.GetDataType() == SpecTypeId.Length ? 3.28084 : 1)); break;
                     // Returning here leaves the started transaction uncommitted; disposing it
                     // rolls the transaction back, so nothing is changed.
                     default: return ToolResult.Fail($"Unsupported storage type for parameter: {paramName}");

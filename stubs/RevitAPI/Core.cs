@@ -33,6 +33,12 @@ public class ForgeTypeId
     public override int GetHashCode() => TypeId.GetHashCode();
 }
 
+// The data type of length parameters; other specs are not told apart here.
+public static class SpecTypeId
+{
+    public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
+}
+
 public enum BuiltInCategory
 {
     INVALID = -1,

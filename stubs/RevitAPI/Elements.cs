@@ -52,7 +52,7 @@ public class Element
     internal Parameter AddParam(string name, BuiltInParameter bip, StorageType type, object value, bool readOnly = false,
         Spec spec = Spec.None, Func<Element, object> get = null, Action<Element, object> set = null)
     {
-        Params.Add(new Parameter { Owner = this, Definition = new InternalDefinition(name, bip), StorageType = type, Val = value, IsReadOnly = readOnly, Spec = spec, Getter = get, Setter = set });
+        Params.Add(new Parameter { Owner = this, Definition = new InternalDefinition(name, bip) { DataType = spec == Spec.Length ? SpecTypeId.Length : new ForgeTypeId() }, StorageType = type, Val = value, IsReadOnly = readOnly, Spec = spec, Getter = get, Setter = set });
         return Params[Params.Count - 1];
     }
     internal Parameter AddLength(string name, BuiltInParameter bip, double feet) => AddParam(name, bip, StorageType.Double, feet, spec: Spec.Length);
