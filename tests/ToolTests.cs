@@ -41,13 +41,21 @@ namespace DorteRa.Tests
         private readonly RevitSession _r = new RevitSession();
 
         [Fact]
-        public void CreateWall_BetweenThePoints_WithItsHeight()
+        public void CreateWall_BetweenThePoints_WithItsHeightAndThickness()
         {
             var w = Assert.IsType<Wall>(_r.Created("create_wall", new { start_x = 1, start_y = 2, end_x = 6, end_y = 2, height = 2.7 }));
             Model.Near(Model.P(1, 2), w.Crv().GetEndPoint(0));
             Model.Near(Model.P(6, 2), w.Crv().GetEndPoint(1));
             Assert.Equal(2.7 * Model.Ft, w.get_Parameter(WALL_USER_HEIGHT_PARAM).AsDouble(), 6);
             Assert.Equal(_r.Get<Level>("Level 1").Id, w.LevelId);
+
+            // A thickness takes the type of that width, or a new one that the next wall shares.
+            var ext = (Wall)_r.Created("create_wall", new { start_x = 0, start_y = 0, end_x = 5, end_y = 0, thickness = 0.3 });
+            Assert.Equal("Exterior - Brick on Block 300mm", ext.WallType.Name);
+            var a = (Wall)_r.Created("create_wall", new { start_x = 0, start_y = 2, end_x = 5, end_y = 2, thickness = 0.25 });
+            var b = (Wall)_r.Created("create_wall", new { start_x = 0, start_y = 4, end_x = 5, end_y = 4, thickness = 0.25 });
+            Assert.Equal(0.25 * Model.Ft, a.Width, 6);
+            Assert.Equal(a.WallType.Id, b.WallType.Id);
         }
 
         [Fact]

@@ -43,6 +43,7 @@ namespace DorteRa.Revit.Tools
                     double ex = input.Value<double>("end_x")   * MetresToFeet;
                     double ey = input.Value<double>("end_y")   * MetresToFeet;
                     double h  = (input.Value<double?>("height") ?? 3.0) * MetresToFeet;
+                    double? th = input.Value<double?>("thickness") * MetresToFeet;
                     int lvl   = input.Value<int?>("level_index") ?? 0;
 
                     var level = GetLevelByIndex(doc, lvl);
@@ -54,6 +55,20 @@ namespace DorteRa.Revit.Tools
                     tx.Start();
                     var wall = Wall.Create(doc, line, level.Id, false);
                     wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.Set(h);
+                    // A thickness takes the basic wall type of that width, else a one-layer copy
+                    // of the wall's type at that width.
+                    if (th != null && Math.Abs(wall.Width - th.Value) > 1e-6)
+                    {
+                        var wallType = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>()
+                            .FirstOrDefault(t => t.Kind == WallKind.Basic && Math.Abs(t.Width - th.Value) < 1e-6);
+                        if (wallType == null)
+                        {
+                            wallType = (WallType)wall.WallType.Duplicate($"DorteRa {th / MetresToFeet * 1000:0.#}mm");
+                            wallType.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(
+                                MaterialFunctionAssignment.Structure, th.Value, ElementId.InvalidElementId));
+                        }
+                        wall.WallType = wallType;
+                    }
                     tx.Commit();
                     return ToolResult.Ok($"{wall.Id}", "Wall created");
                 })

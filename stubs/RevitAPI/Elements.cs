@@ -355,6 +355,16 @@ public class ElementType : Element
     internal string FamilyNameValue;
     public virtual string FamilyName => FamilyNameValue ?? "";
     internal override bool Movable => false;
+
+    // A copy of this type under a name that no other type of its class has.
+    public ElementType Duplicate(string name)
+    {
+        if (string.IsNullOrWhiteSpace(name) || Document.All.Any(e => e.GetType() == GetType() && e.Name == name))
+            throw new RX.ArgumentException("The name must not be empty or already in use.");
+        var copy = (ElementType)Duplicate();
+        copy.NameValue = name;
+        return Document.Add(copy);
+    }
 }
 
 public class ViewFamilyType : ElementType { public ViewFamily ViewFamily { get; internal set; } }
@@ -366,6 +376,7 @@ public class HostObjAttributes : ElementType
 {
     internal CompoundStructure Structure;
     public CompoundStructure GetCompoundStructure() => Structure; // null without layers (curtain walls)
+    public void SetCompoundStructure(CompoundStructure structure) { var old = Structure; Changing(() => Structure = old); Structure = structure; }
 }
 
 public class WallType : HostObjAttributes
@@ -381,6 +392,8 @@ public class CompoundStructure
 {
     private List<CompoundStructureLayer> _layers;
     public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) => new CompoundStructure { _layers = layers.ToList() };
+    public static CompoundStructure CreateSingleLayerCompoundStructure(MaterialFunctionAssignment layerFunction, double width, ElementId materialId) =>
+        CreateSimpleCompoundStructure(new[] { new CompoundStructureLayer(width, layerFunction, materialId) });
     public IList<CompoundStructureLayer> GetLayers() => _layers.Select(l => new CompoundStructureLayer(l.Width, l.Function, l.MaterialId)).ToList();
     public int LayerCount => _layers.Count;
     public double GetWidth() => _layers.Sum(l => l.Width);
@@ -429,7 +442,11 @@ public class HostObject : Element { }
 
 public class Wall : HostObject
 {
-    public WallType WallType => Document?.GetElement(TypeId) as WallType;
+    public WallType WallType
+    {
+        get => Document?.GetElement(TypeId) as WallType;
+        set { var old = TypeId; Changing(() => TypeId = old); TypeId = value.Id; }
+    }
     public double Width => WallType?.Width ?? 0;
 
     // The document's first wall type; "Unconnected Height" starts at 3 m.
