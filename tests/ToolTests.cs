@@ -212,6 +212,7 @@ namespace DorteRa.Tests
             Assert.All(doors["results"], e => Assert.Equal(("Single Door", "Doors"), ((string)e["family_name"], (string)e["category"])));
             Assert.Equal(_r.Get<FamilySymbol>("900 x 2100mm").Sid(), (string)doors["results"][0]["id"]);
             Assert.Equal(1, _r.Json("search_families", new { query = "mm", max_results = 1 })["count"]);
+            Assert.Equal(new[] { "Doors", "Doors" }, _r.Json("search_families", new { query = "", category = "doors" })["results"].Select(e => (string)e["category"]));
         }
 
         [Fact]

@@ -39,12 +39,23 @@ public static class ObjectTools
                 // search then lists all types up to the limit.
                 var query = (input.Value<string>("query") ?? "").ToLower();
                 var max = input.Value<int?>("max_results") ?? 20;
+                // A missing or unknown category leaves the search unfiltered.
+                var catMap = new Dictionary<string, BuiltInCategory>
+                {
+                    ["furniture"] = BuiltInCategory.OST_Furniture,
+                    ["doors"]     = BuiltInCategory.OST_Doors,
+                    ["windows"]   = BuiltInCategory.OST_Windows,
+                    ["columns"]   = BuiltInCategory.OST_StructuralColumns,
+                    ["generic"]   = BuiltInCategory.OST_GenericModel,
+                };
+                var hasCategory = catMap.TryGetValue((input.Value<string>("category") ?? "").ToLower(), out var category);
 
                 // Matches either the family name or the type name, case-insensitively; Take
                 // applies in collector order, so which matches survive the limit is not ranked.
                 var symbols = new FilteredElementCollector(doc)
                     .OfClass(typeof(FamilySymbol))
                     .Cast<FamilySymbol>()
+                    .Where(fs => !hasCategory || fs.Category?.Id == new ElementId(category))
                     .Where(fs => fs.Family.Name.ToLower().Contains(query)
                               || fs.Name.ToLower().Contains(query))
                     .Take(max)
