@@ -201,6 +201,7 @@ namespace DorteRa.Tests
             var j = _r.Json("list_shared_parameters");
             Assert.Equal(1, (int)j["count"]);
             Assert.Equal("Fire Rating", (string)j["parameters"][0]["name"]);
+            Assert.Equal(("autodesk.parameter.group:fireProtection-1.0.0", "autodesk.spec:spec.string-2.0.0"), ((string)j["parameters"][0]["group"], (string)j["parameters"][0]["type"]));
         }
 
         [Fact]

@@ -179,12 +179,12 @@ public static class PropertyTools
                     {
                         // Reflection lets one build read the group through GetGroupTypeId where
                         // that method exists and fall back to the ParameterGroup property where it
-                        // does not.
+                        // does not. A type identifier object shows its TypeId.
                         var grpProp = def.GetType().GetMethod("GetGroupTypeId");
                         if (grpProp != null)
                         {
                             var grpId = grpProp.Invoke(def, null);
-                            entry["group"] = grpId?.ToString() ?? "Unknown";
+                            entry["group"] = (grpId as ForgeTypeId)?.TypeId ?? grpId?.ToString() ?? "Unknown";
                         }
                         else
                         {
@@ -202,7 +202,7 @@ public static class PropertyTools
                         if (typeProp != null)
                         {
                             var dtId = typeProp.Invoke(def, null);
-                            entry["type"] = dtId?.ToString() ?? "Unknown";
+                            entry["type"] = (dtId as ForgeTypeId)?.TypeId ?? dtId?.ToString() ?? "Unknown";
                         }
                         else
                         {
