@@ -153,8 +153,9 @@ namespace DorteRa.Tests
             var view = _r.Doc.ActiveView.Id;
             var line = Assert.IsType<DetailCurve>(_r.Created("create_line", new { start_x = 0, start_y = 0, end_x = 3, end_y = 0 }));
             Model.Near(Model.P(3, 0), line.Crv().GetEndPoint(1));
-            var arc = Assert.IsType<Arc>(_r.Created("create_arc", new { center_x = 1, center_y = 1, radius = 2, start_angle = 0, end_angle = 90 }).Crv());
+            var arc = Assert.IsType<Arc>(_r.Created("create_arc", new { center_x = 1, center_y = 1, radius = 2, start_angle = 270, end_angle = 90 }).Crv());
             Assert.Equal(2 * Model.Ft, arc.Radius, 6);
+            Model.Near(Model.P(1, -1), arc.GetEndPoint(0));
             Model.Near(Model.P(1, 3), arc.GetEndPoint(1));
 
             var poly = _r.Run("create_polyline", new { points = Model.Pts(0, 5, 2, 5, 2, 7) });

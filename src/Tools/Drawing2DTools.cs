@@ -70,6 +70,8 @@ public static class Drawing2DTools
                 // Degrees are converted to radians; for example 90 degrees becomes about 1.571.
                 double startA = input.Value<double>("start_angle") * Math.PI / 180;
                 double endA = input.Value<double>("end_angle") * Math.PI / 180;
+                // An end angle below the start runs on through zero, e.g. 270 to 90 degrees.
+                if (endA < startA) endA += 2 * Math.PI;
                 // Angles are measured from the X axis toward the Y axis, so increasing angles run
                 // anticlockwise in the view plane.
                 var arc = Arc.Create(new XYZ(cx, cy, 0), r, startA, endA, XYZ.BasisX, XYZ.BasisY);
