@@ -149,11 +149,12 @@ namespace DorteRa.Tests
             string url = null;
             var bridge = new ModelBridge(_revit.Registry) { OnRenderPreview = (job, u) => url = u };
 
-            var r = _revit.Run("render_current_view");
+            var r = _revit.Run("render_current_view", new { preset = "clay", prompt = "dusk", strength = 0.4 });
             Assert.True(r.Success, r.ToJson());
             WaitFor(() => url != null);
             Assert.StartsWith(_svc.BaseUrl, url);
             Assert.Equal("PNG", DorteRaHttp.GetAsync(url).Result.Body.Substring(1, 3));
+            Assert.Equal(JObject.Parse(@"{""preset"":""clay"",""prompt"":""dusk"",""strength"":""0.4"",""format"":""png""}"), _svc.LastRenderForm);
         }
 
         // ── Storage: typologies and templates ──

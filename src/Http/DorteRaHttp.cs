@@ -37,14 +37,18 @@ namespace DorteRa.Revit.Http
             return SendAsync(new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body ?? "") }, headers);
         }
 
-        /// <summary>Uploads one file as multipart/form-data under the given field name.</summary>
+        /// <summary>
+        /// Uploads one file as multipart/form-data under the given field name, with any text fields
+        /// beside it.
+        /// </summary>
         public static Task<HttpResult> PostMultipartAsync(string url, string filePath, string fieldName,
-            Dictionary<string, string> headers)
+            Dictionary<string, string> headers, Dictionary<string, string> fields = null)
         {
             var file = new ByteArrayContent(File.ReadAllBytes(filePath));
             file.Headers.ContentType = new MediaTypeHeaderValue(
                 Path.GetExtension(filePath).ToLowerInvariant() == ".png" ? "image/png" : "application/octet-stream");
             var form = new MultipartFormDataContent { { file, fieldName, Path.GetFileName(filePath) } };
+            foreach (var f in fields ?? new Dictionary<string, string>()) form.Add(new StringContent(f.Value ?? ""), f.Key);
             return SendAsync(new HttpRequestMessage(HttpMethod.Post, url) { Content = form }, headers);
         }
 

@@ -40,7 +40,7 @@ namespace DorteRa.Revit.Tools
                 {
                     var preset   = input.Value<string>("preset") ?? "photoreal";
                     var prompt   = input.Value<string>("prompt") ?? "";
-                    // Strength and preset are read here, but only the image is posted below.
+                    // All four are posted with the image below.
                     var strength = input.Value<double?>("strength") ?? 0.7;
                     var format   = input.Value<string>("format") ?? "png";
 
@@ -103,7 +103,12 @@ namespace DorteRa.Revit.Tools
                             var res = await DorteRaHttp.PostMultipartAsync(
                                 settings.RenderUrl + "/render/start",
                                 imagePath, "image",
-                                headers);
+                                headers,
+                                new Dictionary<string, string>
+                                {
+                                    ["preset"] = preset, ["prompt"] = prompt, ["format"] = format,
+                                    ["strength"] = strength.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                                });
 
                             if (!res.Ok) return;
                             var data  = JObject.Parse(res.Body);

@@ -39,6 +39,7 @@ namespace DorteRa.Stubs.Services
         private Thread _loop;
         private int _chatRequests;
         private volatile JObject _lastChat;
+        private volatile JObject _lastRenderForm;
 
         public ServiceStandIn(int port, string failModel = null, string storageDir = null, string devKey = null)
         {
@@ -52,6 +53,7 @@ namespace DorteRa.Stubs.Services
         public string BaseUrl => "http://127.0.0.1:" + _port;
         public int ChatRequests => Volatile.Read(ref _chatRequests);
         public JObject LastChatRequest => _lastChat;
+        public JObject LastRenderForm => _lastRenderForm;
 
         public static int FreePort()
         {
@@ -239,6 +241,14 @@ namespace DorteRa.Stubs.Services
                 Json(ctx, 400, Err("invalid_request_error", "Expected multipart/form-data with an \"image\" file field"));
                 return;
             }
+            // The style fields are recorded only: this renderer hands back the capture as it is.
+            var form = new JObject();
+            foreach (var name in new[] { "preset", "prompt", "strength", "format" })
+            {
+                var value = MultipartFile(ctx.Request.ContentType ?? "", body, name, false);
+                if (value != null) form[name] = Encoding.UTF8.GetString(value);
+            }
+            _lastRenderForm = form;
             var id = NewId(12);
             _jobs[id] = new RenderJob { Image = image };
             Json(ctx, 200, new JObject { ["job_id"] = id });
@@ -269,9 +279,9 @@ namespace DorteRa.Stubs.Services
             else Json(ctx, 404, Err("not_found_error", "Unknown job"));
         }
 
-        // Finds the file part named `field` (else the first part with a filename) in a multipart
-        // body. Latin-1 maps bytes 1:1 to chars, so the string search keeps binary data intact.
-        private static byte[] MultipartFile(string contentType, byte[] body, string field)
+        // Finds the part named `field` (else, with orFirstFile, the first part with a filename) in a
+        // multipart body. Latin-1 maps bytes 1:1 to chars, so the string search keeps binary data intact.
+        private static byte[] MultipartFile(string contentType, byte[] body, string field, bool orFirstFile = true)
         {
             var m = Regex.Match(contentType, "boundary=\"?([^\";]+)\"?", RegexOptions.IgnoreCase);
             if (!contentType.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase) || !m.Success)
@@ -292,7 +302,7 @@ namespace DorteRa.Stubs.Services
                 if (fallback == null && head.IndexOf("filename", StringComparison.OrdinalIgnoreCase) >= 0)
                     fallback = data;
             }
-            return fallback == null ? null : latin1.GetBytes(fallback);
+            return fallback == null || !orFirstFile ? null : latin1.GetBytes(fallback);
         }
 
         // ── storage ─────────────────────────────────────────────────
