@@ -135,10 +135,10 @@ namespace DorteRa.Tests
         }
 
         [Fact]
-        public void LevelIndex_OutOfRange_FallsBackToTheLowestLevel()
+        public void LevelIndex_OutOfRange_IsNotFound()
         {
-            var w = (Wall)_r.Created("create_wall", new { start_x = 0, start_y = 0, end_x = 3, end_y = 0, level_index = 99 });
-            Assert.Equal(_r.Get<Level>("Level 1").Id, w.LevelId);
+            Assert.Equal("Level not found at index 99", _r.Run("create_wall", new { start_x = 0, start_y = 0, end_x = 3, end_y = 0, level_index = 99 }).Error);
+            Assert.Empty(_r.All<Wall>());
         }
     }
 

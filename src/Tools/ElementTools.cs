@@ -281,7 +281,7 @@ namespace DorteRa.Revit.Tools
                 .Cast<Level>()
                 .OrderBy(l => l.Elevation)
                 .ToList();
-            return (index >= 0 && index < levels.Count) ? levels[index] : levels.FirstOrDefault();
+            return (index >= 0 && index < levels.Count) ? levels[index] : null;
         }
     }
 }
