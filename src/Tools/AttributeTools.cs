@@ -133,8 +133,10 @@ public static class AttributeTools
                 // list.
                 using var t = new Transaction(doc, "DorteRa: Set Material");
                 t.Start();
-                // The material id is not checked against existing materials before Set is called.
-                param.Set(new ElementId(matId));
+                // The material id is not checked against existing materials before Set is called;
+                // a refused Set returns here, which rolls the transaction back.
+                if (!param.Set(new ElementId(matId)))
+                    return ToolResult.Fail("Material not applied: " + matId);
                 t.Commit();
                 return ToolResult.Ok(elemId.ToString(), "Material applied");
             })

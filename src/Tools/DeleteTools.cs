@@ -69,10 +69,10 @@ public static class DeleteTools
                     return ToolResult.Fail("No element IDs provided");
 
                 var ids = new List<ElementId>();
-                // Entries that do not parse as ints are dropped without an error, so the batch can
-                // delete fewer ids than were sent.
+                // Entries that do not parse as ints or name no element are dropped without an
+                // error, so the batch can delete fewer ids than were sent.
                 foreach (var x in arr)
-                    if (int.TryParse(x.Value<string>(), out int i))
+                    if (int.TryParse(x.Value<string>(), out int i) && doc.GetElement(new ElementId(i)) != null)
                         ids.Add(new ElementId(i));
 
                 // All ids are deleted in one transaction, so a single undo restores the whole
