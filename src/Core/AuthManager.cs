@@ -97,6 +97,9 @@ namespace DorteRa.Revit.Core
             // browser window exist at a time.
             if (_state == AuthState.Polling) return;
             SetState(AuthState.Polling);
+            // Made before the session request, so a cancel while it is in flight also stops this
+            // attempt.
+            var cts = _pollCts = new CancellationTokenSource();
 
             Task.Run(async () =>
             {
@@ -107,6 +110,7 @@ namespace DorteRa.Revit.Core
                         _authServerUrl + "/v1/auth/session",
                         "{}",
                         new Dictionary<string, string> { ["Content-Type"] = "application/json" });
+                    if (cts.IsCancellationRequested) return;
 
                     if (!sessionResp.Ok)
                     {
@@ -134,8 +138,7 @@ namespace DorteRa.Revit.Core
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(authUrl) { UseShellExecute = true });
 
                     // 3. Poll for completion
-                    _pollCts = new CancellationTokenSource();
-                    await PollLoop(_pollCts.Token);
+                    await PollLoop(cts.Token);
                 }
                 catch (Exception ex)
                 {
@@ -204,9 +207,9 @@ namespace DorteRa.Revit.Core
 
             while (DateTime.UtcNow < deadline && !ct.IsCancellationRequested)
             {
-                // Cancelling during this delay throws, which StartSignIn's catch reports as a
-                // sign-in error and sets SignedOut after CancelSignIn already did.
-                await Task.Delay(3000, ct);
+                // Cancelling during this delay ends the loop quietly; CancelSignIn has already set
+                // SignedOut.
+                try { await Task.Delay(3000, ct); } catch (OperationCanceledException) { break; }
                 if (ct.IsCancellationRequested) break;
 
                 try
@@ -214,7 +217,7 @@ namespace DorteRa.Revit.Core
                     // The session id is appended unescaped, so it must already be URL-safe as
                     // returned by the session endpoint.
                     var resp = await DorteRaHttp.GetAsync(_authServerUrl + "/v1/auth/poll?session=" + _sessionId, null);
-                    if (!resp.Ok) continue;
+                    if (!resp.Ok || ct.IsCancellationRequested) continue;
 
                     var json = JObject.Parse(resp.Body);
                     var status = json.Value<string>("status") ?? "";
