@@ -339,8 +339,7 @@ namespace DorteRa.Revit.Core
 
                 foreach (var text in parsed.TextBlocks)
                 {
-                    string t = text;
-                    DispatchToUI(() => OnAssistantMessage?.Invoke(t));
+                    DispatchToUI(() => OnAssistantMessage?.Invoke(text));
                 }
 
                 lock (_lock)
@@ -408,10 +407,7 @@ namespace DorteRa.Revit.Core
                     ? (resultJson.Contains("element_id") ? "Created" : "OK")
                     : resultJson;
 
-                string tn = toolName;
-                bool s = success;
-                string sm = summary;
-                DispatchToUI(() => OnToolResult?.Invoke(tn, s, sm));
+                DispatchToUI(() => OnToolResult?.Invoke(toolName, success, summary));
 
                 // Results keep the call id so the provider can pair each result with its tool
                 // call.
