@@ -258,8 +258,7 @@ namespace DorteRa.Revit.Tools
 
                     using var tx = new Transaction(doc, "DorteRa: Create Roof");
                     tx.Start();
-                    var curves = new ModelCurveArray();
-                    var roof   = doc.Create.NewFootPrintRoof(profileArr, level, roofType, out curves);
+                    var roof   = doc.Create.NewFootPrintRoof(profileArr, level, roofType, out var curves);
                     double slopeDeg = input.Value<double?>("slope") ?? 30.0;
                     foreach (ModelCurve mc in curves)
                     {
