@@ -69,31 +69,31 @@ namespace DorteRa.Revit.Tools
                     JToken best = null;
                     int bestScore = -1;
 
-                    foreach (var tem in index)
+                    foreach (var entry in index)
                     {
                         // The scoring weights are an exact bedroom match 3, off by one bedroom 1,
                         // bathrooms 2, stories 2, style substring 1 and area within sqm_range 2,
                         // so the maximum is 10. has_garage is accepted as input but never scored.
                         int score = 0;
-                        if (tem.Value<int>("bedrooms") == bedrooms)
+                        if (entry.Value<int>("bedrooms") == bedrooms)
                             score += 3;
-                        else if (Math.Abs(tem.Value<int>("bedrooms") - bedrooms) == 1)
+                        else if (Math.Abs(entry.Value<int>("bedrooms") - bedrooms) == 1)
                             score += 1;
 
-                        if (tem.Value<int>("bathrooms") == bathrooms) score += 2;
-                        if (tem.Value<int>("stories") == stories) score += 2;
+                        if (entry.Value<int>("bathrooms") == bathrooms) score += 2;
+                        if (entry.Value<int>("stories") == stories) score += 2;
                         if (!string.IsNullOrEmpty(style))
                         {
-                            string temStyle = (tem.Value<string>("style") ?? "").ToLower();
+                            string entryStyle = (entry.Value<string>("style") ?? "").ToLower();
                             // This is a case-insensitive substring test, so the brief's style only
                             // has to appear somewhere inside the entry's style.
-                            if (temStyle.Contains(style)) score += 1;
+                            if (entryStyle.Contains(style)) score += 1;
                         }
                         // An area of zero or less, which is the default when none is given, leaves
                         // the area out of the score.
                         if (area > 0)
                         {
-                            var range = tem["sqm_range"] as JArray;
+                            var range = entry["sqm_range"] as JArray;
                             // The range is inclusive at both ends, so an area sitting on a
                             // boundary such as 90 matches both compact_2bed and family_3bed.
                             if (range != null && area >= range[0].Value<double>()
@@ -106,7 +106,7 @@ namespace DorteRa.Revit.Tools
                         if (score > bestScore)
                         {
                             bestScore = score;
-                            best = tem;
+                            best = entry;
                         }
                     }
 
