@@ -180,16 +180,16 @@ public static class PropertyTools
                         // Reflection lets one build read the group through GetGroupTypeId where
                         // that method exists and fall back to the ParameterGroup property where it
                         // does not. A type identifier object shows its TypeId.
-                        var grpProp = def.GetType().GetMethod("GetGroupTypeId");
-                        if (grpProp != null)
+                        var groupMethod = def.GetType().GetMethod("GetGroupTypeId");
+                        if (groupMethod != null)
                         {
-                            var grpId = grpProp.Invoke(def, null);
+                            var grpId = groupMethod.Invoke(def, null);
                             entry["group"] = (grpId as ForgeTypeId)?.TypeId ?? grpId?.ToString() ?? "Unknown";
                         }
                         else
                         {
-                            var grpProp2 = def.GetType().GetProperty("ParameterGroup");
-                            entry["group"] = grpProp2?.GetValue(def)?.ToString() ?? "Unknown";
+                            var groupProperty = def.GetType().GetProperty("ParameterGroup");
+                            entry["group"] = groupProperty?.GetValue(def)?.ToString() ?? "Unknown";
                         }
                     }
                     catch { entry["group"] = "Unknown"; }
@@ -198,16 +198,16 @@ public static class PropertyTools
                     {
                         // Same pattern for the data type: GetDataType is tried first, then the
                         // ParameterType property.
-                        var typeProp = def.GetType().GetMethod("GetDataType");
-                        if (typeProp != null)
+                        var typeMethod = def.GetType().GetMethod("GetDataType");
+                        if (typeMethod != null)
                         {
-                            var dtId = typeProp.Invoke(def, null);
+                            var dtId = typeMethod.Invoke(def, null);
                             entry["type"] = (dtId as ForgeTypeId)?.TypeId ?? dtId?.ToString() ?? "Unknown";
                         }
                         else
                         {
-                            var typeProp2 = def.GetType().GetProperty("ParameterType");
-                            entry["type"] = typeProp2?.GetValue(def)?.ToString() ?? "Unknown";
+                            var typeProperty = def.GetType().GetProperty("ParameterType");
+                            entry["type"] = typeProperty?.GetValue(def)?.ToString() ?? "Unknown";
                         }
                     }
                     catch { entry["type"] = "Unknown"; }
