@@ -11,6 +11,8 @@ namespace DorteRa.Revit.Tools;
 /// </summary>
 public static class AttributeTools
 {
+    private const double MetresToFeet = 3.28084;
+
     public static void Register(ToolRegistry reg)
     {
         reg.Register(new ToolDef
@@ -230,7 +232,7 @@ public static class AttributeTools
                             ["id"]       = wt.Id.ToString(),
                             ["name"]     = wt.Name,
                             ["kind"]     = wt.Kind.ToString(),
-                            ["width_m"]  = Math.Round(wt.Width / 3.28084, 3),
+                            ["width_m"]  = Math.Round(wt.Width / MetresToFeet, 3),
                         };
 
                         var cs = wt.GetCompoundStructure();
@@ -244,7 +246,7 @@ public static class AttributeTools
                                 layers.Add(new JObject
                                 {
                                     ["function"]    = layer.Function.ToString(),
-                                    ["width_m"]     = Math.Round(layer.Width / 3.28084, 4),
+                                    ["width_m"]     = Math.Round(layer.Width / MetresToFeet, 4),
                                     ["material_id"] = layer.MaterialId.ToString(),
                                 });
                             }

@@ -10,6 +10,8 @@ namespace DorteRa.Revit.Tools;
 /// </summary>
 public static class PropertyTools
 {
+    private const double MetresToFeet = 3.28084;
+
     public static void Register(ToolRegistry reg)
     {
         reg.Register(new ToolDef
@@ -102,7 +104,7 @@ public static class PropertyTools
                 {
                     case StorageType.String:  param.Set(valToken.Value<string>() ?? ""); break;
                     case StorageType.Integer: param.Set(valToken.Value<int>()); break;
-                    case StorageType.Double:  param.Set(valToken.Value<double>() * (param.Definition.GetDataType() == SpecTypeId.Length ? 3.28084 : 1)); break;
+                    case StorageType.Double:  param.Set(valToken.Value<double>() * (param.Definition.GetDataType() == SpecTypeId.Length ? MetresToFeet : 1)); break;
                     // Returning here leaves the started transaction uncommitted; disposing it
                     // rolls the transaction back, so nothing is changed.
                     default: return ToolResult.Fail($"Unsupported storage type for parameter: {paramName}");

@@ -12,6 +12,8 @@ namespace DorteRa.Revit.Tools
     /// <summary>Read-only tools: query elements, get info</summary>
     public static class QueryTools
     {
+        private const double MetresToFeet = 3.28084;
+
         /// <summary>
         /// Registers the three read-only query tools. Each handler runs its body on the Revit
         /// thread through RevitDispatcher, because the document may only be read from there.
@@ -40,7 +42,7 @@ namespace DorteRa.Revit.Tools
                         {
                             ["index"]     = i,
                             ["name"]      = l.Name,
-                            ["elevation_m"] = Math.Round(l.Elevation / 3.28084, 3),
+                            ["elevation_m"] = Math.Round(l.Elevation / MetresToFeet, 3),
                         })
                         .ToList();
 
@@ -170,9 +172,9 @@ namespace DorteRa.Revit.Tools
                         info["location"] = new JObject
                         {
                             ["type"]    = "point",
-                            ["x_m"]    = Math.Round(lp.Point.X / 3.28084, 3),
-                            ["y_m"]    = Math.Round(lp.Point.Y / 3.28084, 3),
-                            ["z_m"]    = Math.Round(lp.Point.Z / 3.28084, 3),
+                            ["x_m"]    = Math.Round(lp.Point.X / MetresToFeet, 3),
+                            ["y_m"]    = Math.Round(lp.Point.Y / MetresToFeet, 3),
+                            ["z_m"]    = Math.Round(lp.Point.Z / MetresToFeet, 3),
                         };
                     }
                     else if (elem.Location is LocationCurve lc)
@@ -184,10 +186,10 @@ namespace DorteRa.Revit.Tools
                         info["location"] = new JObject
                         {
                             ["type"]    = "curve",
-                            ["start_x_m"] = Math.Round(s.X / 3.28084, 3),
-                            ["start_y_m"] = Math.Round(s.Y / 3.28084, 3),
-                            ["end_x_m"]   = Math.Round(e.X / 3.28084, 3),
-                            ["end_y_m"]   = Math.Round(e.Y / 3.28084, 3),
+                            ["start_x_m"] = Math.Round(s.X / MetresToFeet, 3),
+                            ["start_y_m"] = Math.Round(s.Y / MetresToFeet, 3),
+                            ["end_x_m"]   = Math.Round(e.X / MetresToFeet, 3),
+                            ["end_y_m"]   = Math.Round(e.Y / MetresToFeet, 3),
                         };
                     }
 

@@ -13,6 +13,8 @@ namespace DorteRa.Revit.Tools
 {
     public static class TemplateTools
     {
+        private const double MetresToFeet = 3.28084;
+
         // Template storage base URL, from Settings.StorageUrl
         private static string SupabaseStorageUrl => LocalStorage.LoadSettings().StorageUrl + "/templates/";
 
@@ -176,8 +178,8 @@ namespace DorteRa.Revit.Tools
                             // Input is in metres and is multiplied by 3.28084 to give Revit's
                             // internal feet. Example: 2 m becomes 6.56168 ft. The instance is
                             // placed at Z 0.
-                            double x = (input.Value<double?>("x") ?? 0.0) * 3.28084;
-                            double y = (input.Value<double?>("y") ?? 0.0) * 3.28084;
+                            double x = (input.Value<double?>("x") ?? 0.0) * MetresToFeet;
+                            double y = (input.Value<double?>("y") ?? 0.0) * MetresToFeet;
                             var pt   = new XYZ(x, y, 0);
 
                             var inst = doc.Create.NewFamilyInstance(pt, sym,
